@@ -58,6 +58,16 @@ namespace ObtaRio {
   }
  }
 
+ [ComImport, Guid("29840822-5B84-11D0-BD3B-00A0C911CE86"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+ interface ICreateDevEnum {
+  [PreserveSig] int CreateClassEnumerator([In] ref Guid clsidDeviceClass, out IEnumMoniker ppEnumMoniker, [In] int dwFlags);
+ }
+
+ [ComImport, Guid("55272A00-42CB-11CE-8135-00AA004BB851"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+ interface IPropertyBag {
+  [PreserveSig] int Read([In, MarshalAs(UnmanagedType.LPWStr)] string pszPropName, [In, Out, MarshalAs(UnmanagedType.Struct)] ref object pVar, [In] IntPtr pErrorLog);
+ }
+
  class Scene {
   public List<object> Items = new List<object>();
   public Dictionary<string,object> D;

@@ -191,7 +191,7 @@ namespace ObtaRio
         /// or timeout milliseconds pass. The write happens outside lk so the reader can keep filing
         /// replies, while sendLk stops concurrent writes from overlapping on the ClientWebSocket.
         /// </summary>
-        public Dictionary<string, object> Send(string method, Dictionary<string, object> p, int timeout = 30000)
+        public Dictionary<string, object> Send(string method, Dictionary<string, object> p = null, int timeout = 30000)
         {
             int id;
             lock (lk) id = ++nextId;

@@ -447,7 +447,7 @@ html,body,main,div,#channel-chatroom,#chatroom-messages{background:transparent!i
             catch { try { if (ws != null) ws.Abort(); } catch { } return false; }
         }
 
-        public Dictionary<string, object> Call(string type, Dictionary<string, object> data)
+        public Dictionary<string, object> Call(string type, Dictionary<string, object> data = null)
         {
             string id = "r" + (++nextId);
             SendObj(Builder.O("op", 6, "d", Builder.O(

@@ -74,7 +74,7 @@ namespace ObtaRio {
         /// <summary>
         /// Covers the whole design canvas, so the item always fills the screen after scaling.
         /// </summary>
-        public void Full(Scene sc, Dictionary<string, object> src, bool locked) { Add(sc, src, 0, 0, DW, DH, 2, false, locked); }
+        public void Full(Scene sc, Dictionary<string, object> src, bool locked = false) { Add(sc, src, 0, 0, DW, DH, 2, false, locked); }
         /// <summary>
         /// A null rectangle adds nothing. Otherwise r holds x, y, width and height in design units.
         /// Fill selects bounds type 3 with cropping, and no fill selects type 2.

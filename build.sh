@@ -1,0 +1,6 @@
+#!/usr/bin/env bash
+# Builds everything: the Windows DLL stand-ins, the program and the stand-ins beside it.
+set -euo pipefail
+cd "$(dirname "$0")"
+bash stubs/win/build.sh
+dotnet build -nologo -v q src/ObtaRio.csproj
