@@ -94,7 +94,7 @@ namespace ObtaRio.Tests
             foreach (var d in Directory.GetDirectories("/proc"))
             {
                 int pid; if (!int.TryParse(Path.GetFileName(d), out pid)) continue;
-                try { if (File.ReadAllText(Path.Combine(d, "cmdline")).Contains(Home)) Process.GetProcessById(pid).Kill(); } catch { }
+                try { if (File.ReadAllText(Path.Combine(d, "cmdline")).Contains(Home)) using (var p = Process.GetProcessById(pid)) { p.Kill(); p.WaitForExit(5000); } } catch { }
             }
             try { if (!proc.HasExited) proc.Kill(); proc.WaitForExit(3000); } catch { }
         }
