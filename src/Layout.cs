@@ -70,11 +70,12 @@ namespace ObtaRio
             try
             {
                 string root = Root(dir);
-                // Skip gets paths relative to root. The case-insensitive sort makes each Pick's
-                // first match predictable, e.g. 01 Intro.mp4 before 02 Intro.mp4.
+                // Skip gets paths relative to root, with backslashes as on Windows. The
+                // case-insensitive sort makes each Pick's first match predictable, e.g. 01
+                // Intro.mp4 before 02 Intro.mp4.
                 var all = Directory.GetFiles(root, "*", SearchOption.AllDirectories)
                     .Where(f => Media.Contains(Path.GetExtension(f).ToLowerInvariant()))
-                    .Where(f => !Skip(f.Substring(root.Length + 1)))
+                    .Where(f => !Skip(f.Substring(root.Length + 1).Replace(Path.DirectorySeparatorChar, '\\')))
                     .OrderBy(f => f, StringComparer.OrdinalIgnoreCase)
                     .ToList();
 
