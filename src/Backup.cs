@@ -84,7 +84,7 @@ namespace ObtaRio
                 // manifest.txt, which leaves out undo- folders. Any I/O error yields null.
                 return Directory.GetDirectories(root)
                     .Where(d => char.IsDigit(Path.GetFileName(d)[0]) && File.Exists(Path.Combine(d, "manifest.txt")))
-                    .OrderBy(d => Path.GetFileName(d), StringComparer.Ordinal).FirstOrDefault();
+                    .OrderBy(d => Path.GetFileName(d), StringComparer.Ordinal).LastOrDefault();
             }
             catch { return null; }
         }
