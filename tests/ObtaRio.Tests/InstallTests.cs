@@ -40,6 +40,7 @@ namespace ObtaRio.Tests
             var order = ((object[])col["scene_order"]).Select(o => (string)((Dictionary<string, object>)o)["name"]).ToList();
             Assert.Equal(new[] { Installer.S_START, Installer.S_CHAT, Installer.S_GAME }, order.Take(3));
             Assert.True(order.IndexOf(Installer.S_BRB) < order.IndexOf(Installer.S_END) && order.IndexOf(Installer.S_END) < order.IndexOf(Installer.S_OFF));
+            Assert.Contains(order, n => n.EndsWith("Main Screen"));
             Assert.Equal(Installer.S_START, col["current_scene"]);
             Assert.Equal("Stream Package", Ini.Get(Path.Combine(obs, "global.ini"), "Basic", "SceneCollection"));
             Assert.Equal("Stream_Package", Ini.Get(Path.Combine(obs, "global.ini"), "Basic", "SceneCollectionFile"));
