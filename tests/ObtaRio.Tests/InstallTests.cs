@@ -34,7 +34,7 @@ namespace ObtaRio.Tests
             string obs, home = Home(out obs), pkg = Kit.Package("auto");
             Kit.Png(Path.Combine(pkg, "TikTok", "Starting LIVE.png"), 18, 32);
             Kit.Png(Path.Combine(pkg, "TikTok", "Overlay LIVE.png"), 18, 32);
-            Assert.Equal(0, Auto(pkg, home, "--tiktok", "--quality=4500"));
+            Assert.Equal(0, Auto(pkg, home, "--tiktok", "--quality=4500", "--hotkeys=alt", "--alerts=https://alerts.example/a", "--chat=https://chat.example/c"));
 
             var col = (Dictionary<string, object>)new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.DeserializeObject(File.ReadAllText(Path.Combine(obs, "basic", "scenes", "Stream_Package.json")));
             var order = ((object[])col["scene_order"]).Select(o => (string)((Dictionary<string, object>)o)["name"]).ToList();
@@ -42,6 +42,12 @@ namespace ObtaRio.Tests
             Assert.True(order.IndexOf(Installer.S_BRB) < order.IndexOf(Installer.S_END) && order.IndexOf(Installer.S_END) < order.IndexOf(Installer.S_OFF));
             Assert.Contains(order, n => n.EndsWith("Main Screen"));
             Assert.Equal(Installer.S_START, col["current_scene"]);
+            var sources = ((object[])col["sources"]).Cast<Dictionary<string, object>>().ToList();
+            var start = sources.First(x => (string)x["name"] == Installer.S_START);
+            Assert.Contains("\"alt\":true", new JavaScriptSerializer().Serialize(start["hotkeys"]));
+            Assert.DoesNotContain("control", new JavaScriptSerializer().Serialize(start["hotkeys"]));
+            Assert.Equal("https://alerts.example/a", ((Dictionary<string, object>)sources.First(x => (string)x["name"] == "Alerts")["settings"])["url"]);
+            Assert.Contains("https://chat.example/c", Ini.Get(Path.Combine(obs, "global.ini"), "BasicWindow", "ExtraBrowserDocks"));
             Assert.Equal("Stream Package", Ini.Get(Path.Combine(obs, "global.ini"), "Basic", "SceneCollection"));
             Assert.Equal("Stream_Package", Ini.Get(Path.Combine(obs, "global.ini"), "Basic", "SceneCollectionFile"));
 
