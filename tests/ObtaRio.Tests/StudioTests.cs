@@ -129,6 +129,8 @@ namespace ObtaRio.Tests
             Assert.Equal("Nova Stream", cfg.Name);
             Assert.Equal(new[] { "01", "03", "06" }, Package.Locate(cfg).Files.Keys.OrderBy(k => k));
             Assert.True(File.Exists(Path.Combine(src, "Nova Stream", "Starting Soon.png")), "a folder import copies");
+            Assert.Equal(src, Studio.ImportFolder(src));
+            Assert.False(Directory.Exists(Path.Combine(src, "Nova Stream", "0 Stream (OBS) 2")), "a package is used as it is");
         }
 
         [Fact]
