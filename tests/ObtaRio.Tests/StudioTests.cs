@@ -110,12 +110,15 @@ namespace ObtaRio.Tests
         }
 
         [Fact]
-        public void StudioStartWithPlatformSwitchOpensTheFirstPackageOnItsProfilePage()
+        public void StudioProgramWithAShotSwitchPicturesTheFirstPackagesMainWindow()
         {
-            string a = Kit.Temp("pa");
+            string a = Kit.Package("pa"), png = Path.Combine(home, "shot.png");
             File.WriteAllText(Path.Combine(a, "install.cfg"), "name=Alpha");
             Studio.Remember(a);
-            Assert.Equal("main: " + a + " profile=True plat=Kick", Ui(() => Studio.Run(new Cfg(), new[] { "--plat=Kick" })));
+            // The launcher stays open after the main window has pictured itself and closed.
+            Assert.Throws<TimeoutException>(() => Kit.RunExe(Path.Combine(Kit.Repo, "studio", "bin", "Debug", "net48", "ObtaRioStudio.exe"),
+                home, new[] { "--plat=Kick", "--shot=" + png }, null, 10000));
+            Assert.True(new FileInfo(png).Length > 0);
         }
 
         [Fact]
