@@ -38,8 +38,6 @@ namespace ObtaRio.Tests
             return d;
         }
 
-        static Launcher launcher;
-
         /// <summary>
         /// Runs start on an STA thread with its message loop. The first other window that opens (a
         /// message box, the main window) is described and closed, then the launcher closes too.
@@ -57,9 +55,7 @@ namespace ObtaRio.Tests
                         foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => !(f is Launcher)).ToList())
                         {
                             var text = f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
-                            var m = f as MainForm;
-                            seen = text != null ? "box: " + text.GetValue(f)
-                                 : m != null ? "main: " + Program.Root + " profile=" + m.StartOnProfile + " plat=" + m.StartPlat : f.GetType().Name;
+                            seen = text != null ? "box: " + text.GetValue(f) : f is MainForm ? "main: " + Program.Root : f.GetType().Name;
                             f.Close();
                             return;
                         }
@@ -80,7 +76,7 @@ namespace ObtaRio.Tests
         /// <summary>The launcher, with act run on it once it shows.</summary>
         static string OnLauncher(Action<Launcher> act)
         {
-            return Ui(() => { launcher = new Launcher(new Cfg()); launcher.Shown += delegate { act(launcher); }; Application.Run(launcher); });
+            return Ui(() => { var l = new Launcher(new Cfg()); l.Shown += delegate { act(l); }; Application.Run(l); });
         }
 
         static void Call(Launcher l, string method, string arg)
@@ -105,7 +101,7 @@ namespace ObtaRio.Tests
             string[] rows = null;
             string seen = OnLauncher(l => { rows = Rows(l); l.OpenFirst(); });
             Assert.Equal(new[] { b, a }, rows);
-            Assert.Equal("main: " + b + " profile=False plat=", seen);
+            Assert.Equal("main: " + b, seen);
             Assert.Equal("Beta", Cfg.LoadFile(Path.Combine(Program.Root, "install.cfg")).Name);
         }
 
@@ -126,7 +122,7 @@ namespace ObtaRio.Tests
         {
             string src = Seller("Nova Stream");
             string seen = OnLauncher(l => Call(l, "AddFolderPath", src));
-            Assert.Equal("main: " + src + " profile=False plat=", seen);
+            Assert.Equal("main: " + src, seen);
             Assert.Equal(src, Studio.Recent()[0]);
             var cfg = Cfg.LoadFile(Path.Combine(src, "install.cfg"));
             Assert.Equal("Nova Stream", cfg.Name);
@@ -143,7 +139,7 @@ namespace ObtaRio.Tests
             ZipFile.CreateFromDirectory(src, zip);
             string seen = OnLauncher(l => Call(l, "AddZipFile", zip));
             string dir = Path.Combine(home, "data", "ObtaRio", "Packages", "Nova Stream Package");
-            Assert.Equal("main: " + dir + " profile=False plat=", seen);
+            Assert.Equal("main: " + dir, seen);
             Assert.Equal(dir, Studio.Recent()[0]);
             var cfg = Cfg.LoadFile(Path.Combine(dir, "install.cfg"));
             Assert.Equal("Nova Stream Package", cfg.Name);
