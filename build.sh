@@ -4,3 +4,4 @@ set -euo pipefail
 cd "$(dirname "$0")"
 bash stubs/win/build.sh
 dotnet build -nologo -v q src/ObtaRio.csproj
+dotnet build -nologo -v q stubs/obs/obs.csproj
