@@ -1,6 +1,7 @@
 /*
  * STAND-IN for OBS Studio (obs64.exe), which these machines lack. It reads OBS's own settings under
- * $HOME/.config/obs-studio (user.ini, else global.ini: [Basic] SceneCollectionFile and ProfileDir;
+ * $HOME/.config/obs-studio or where global.ini's [Locations] move them (user.ini, else global.ini:
+ * [Basic] SceneCollectionFile and ProfileDir;
  * the profile's basic.ini canvas; plugin_config/obs-websocket/config.json), holds the current scene
  * collection in memory and serves obs-websocket 5 (JSON) on 127.0.0.1:server_port for the requests
  * the program sends, writing the collection and the canvas back to those files on every change.
@@ -49,16 +50,19 @@ static class Obs
         int nul = Syscall.open("/dev/null", OpenFlags.O_RDWR);
         for (int fd = 0; fd < 3; fd++) Syscall.dup2(nul, fd);
         if (Path.GetFileName(UnixPath.ReadLink("/proc/self/exe")) != "obs64.exe") return Relaunch(args);
-        string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "obs-studio");
+        // global.ini's [Locations] may move the settings, the scene collections and the profiles
+        string home = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), global = Path.Combine(home, "obs-studio", "global.ini");
+        Func<string, string> at = k => { string v = IniGet(global, "Locations", k); return Path.Combine(!string.IsNullOrEmpty(v) && Directory.Exists(v) ? v : home, "obs-studio"); };
+        string root = at("Configuration");
         string user = Path.Combine(root, "user.ini");
         if (!File.Exists(user)) user = Path.Combine(root, "global.ini");
         string file = IniGet(user, "Basic", "SceneCollectionFile") ?? "Untitled";
         if (!file.EndsWith(".json", StringComparison.OrdinalIgnoreCase)) file += ".json";
-        ColPath = Path.Combine(root, "basic", "scenes", file);
+        ColPath = Path.Combine(at("SceneCollections"), "basic", "scenes", file);
         Col = File.Exists(ColPath) ? (Dict)Js.DeserializeObject(File.ReadAllText(ColPath, Encoding.UTF8))
             : new Dict { { "name", Path.GetFileNameWithoutExtension(file) }, { "sources", new List<object>() }, { "scene_order", new List<object>() } };
         string prof = IniGet(user, "Basic", "ProfileDir");
-        BasicIni = string.IsNullOrEmpty(prof) ? null : Path.Combine(root, "basic", "profiles", prof, "basic.ini");
+        BasicIni = string.IsNullOrEmpty(prof) ? null : Path.Combine(at("Profiles"), "basic", "profiles", prof, "basic.ini");
         int n;
         Canvas[0] = int.TryParse(IniGet(BasicIni, "Video", "BaseCX"), out n) ? n : 1920;
         Canvas[1] = int.TryParse(IniGet(BasicIni, "Video", "BaseCY"), out n) ? n : 1080;
@@ -154,6 +158,7 @@ static class Obs
                 }
             }
         }
+        catch (EndOfStreamException) { }
         catch (Exception e) { Log("client: " + e.Message); }
     }
 
