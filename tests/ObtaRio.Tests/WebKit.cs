@@ -7,7 +7,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Web.Script.Serialization;
 
@@ -88,6 +90,27 @@ namespace ObtaRio.Tests
             throw new Exception("browser did not start");
         }
 
+        /// <summary>
+        /// For in-process runs: sends this process's web requests through the stand-in and trusts
+        /// certificates issued by its CA (what http_proxy and cert-sync do for a run of the exe),
+        /// until Dispose.
+        /// </summary>
+        public void UseInProcess()
+        {
+            var ca = new X509Certificate2(Path.Combine(Home, "web-ca", "ca.pem"));
+            WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", Port);
+            ServicePointManager.ServerCertificateValidationCallback = (o, cert, chain, err) =>
+            {
+                if (err == SslPolicyErrors.None) return true;
+                var c = new X509Chain();
+                c.ChainPolicy.ExtraStore.Add(ca); c.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                c.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
+                return c.Build(new X509Certificate2(cert)) && c.ChainElements[c.ChainElements.Count - 1].Certificate.Thumbprint == ca.Thumbprint;
+            };
+            inProcess = true;
+        }
+        bool inProcess;
+
         /// <summary>Ends the stand-in and every process whose command line names Home (the browser).</summary>
         public void Dispose()
         {
@@ -97,6 +120,7 @@ namespace ObtaRio.Tests
                 try { if (File.ReadAllText(Path.Combine(d, "cmdline")).Contains(Home)) using (var p = Process.GetProcessById(pid)) { p.Kill(); p.WaitForExit(5000); } } catch { }
             }
             try { if (!proc.HasExited) proc.Kill(); proc.WaitForExit(3000); } catch { }
+            if (inProcess) { ServicePointManager.ServerCertificateValidationCallback = null; WebRequest.DefaultWebProxy = null; }
         }
     }
 }
