@@ -80,7 +80,7 @@ namespace ObtaRio.Tests
         public void StartBrowser(string url)
         {
             var psi = new ProcessStartInfo(Browser, "--remote-debugging-port=9333 --lang=en-US --user-data-dir=\"" + Path.Combine(Home, "browser") + "\" " + url) { UseShellExecute = false };
-            psi.EnvironmentVariables["STUB_WEB_PORT"] = Port.ToString();
+            psi.EnvironmentVariables["STUB_WEB_PORT"] = Port.ToString(); psi.EnvironmentVariables["HOME"] = Home;
             Process.Start(psi).Dispose();
             for (int i = 0; i < 60; i++)
             {
