@@ -196,8 +196,8 @@ namespace ObtaRio
         }
 
         /// <summary>
-        /// Adds one panel: the new form, its image through the chooser, the title (the panel's name
-        /// when no title is given) and the link, then Submit; success is polled from saved().
+        /// Adds one panel: the new form, its image through the chooser, the title and the link (each
+        /// typed only when given), then Submit; success is polled from saved().
         /// </summary>
         void AddPanel(Asset a)
         {
@@ -211,8 +211,7 @@ namespace ObtaRio
                 Choose("__tw.formImgBtn()", a.File);
                 if (!WaitFor("__tw.formImg().length>0", 15000)) throw new Exception("image did not load");
                 Log("  image " + cdp.EvalS("__tw.formImg()"));
-                string ttl = (a.Title ?? "").Trim(); if (ttl.Length == 0) ttl = a.Name ?? "";
-                if (ttl.Length > 0) TypeInto("title", ttl);
+                string ttl = (a.Title ?? "").Trim(); if (ttl.Length > 0) TypeInto("title", ttl);
                 string lnk = (a.Link ?? "").Trim();
                 if (lnk.Length > 0 && !lnk.StartsWith("http", StringComparison.OrdinalIgnoreCase)) lnk = "https://" + lnk;
                 if (lnk.Length > 0) TypeInto("link", lnk);

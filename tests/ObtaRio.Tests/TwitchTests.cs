@@ -33,7 +33,7 @@ namespace ObtaRio.Tests
             {
                 Assert.StartsWith("ok=1 fail=0", Job(w, pkg, "--test-panel", "OUT", "discord.gg/x"));
                 var p = (Dictionary<string, object>)((object[])Channel(w, "alice")["panels"]).Single();
-                Assert.Equal("Discord", p["title"]); Assert.Equal("https://discord.gg/x", p["link"]);
+                Assert.Equal("", p["title"]); Assert.Equal("https://discord.gg/x", p["link"]);
                 Assert.Equal("01 Panel - Discord.png", ((Dictionary<string, object>)p["image"])["filename"]);
             }
         }
@@ -72,6 +72,7 @@ namespace ObtaRio.Tests
             {
                 w.StartBrowser("https://www.twitch.tv/");
                 var items = Assets.Find(pkg, "Twitch", new Cfg());
+                foreach (var a in items) if (a.Kind == "panel") { a.Title = a.Name + " title"; a.Link = "example.com/" + a.Name; }   // the profile page's boxes
                 var marks = new Dictionary<Asset, int>();
                 var t = new TwitchAuto(s => { }, (a, st) => marks[a] = st) { LogPath = Path.Combine(w.Home, "twitch.txt") };
                 t.Run(items);
@@ -80,7 +81,8 @@ namespace ObtaRio.Tests
                 Assert.Equal("01 Profile Picture.png", ((Dictionary<string, object>)c["profile-picture"])["filename"]);
                 Assert.Equal("02 Banner.png", ((Dictionary<string, object>)c["profile-banner"])["filename"]);
                 Assert.Equal("03 Offline.png", ((Dictionary<string, object>)c["video-player-banner"])["filename"]);
-                Assert.Equal(new[] { "Discord", "About Me" }, ((object[])c["panels"]).Select(p => (string)((Dictionary<string, object>)p)["title"]));
+                Assert.Equal(new[] { "Discord title https://example.com/Discord 01 Panel - Discord.png", "About Me title https://example.com/About Me 02 Panel - About Me.png" },
+                    ((object[])c["panels"]).Cast<Dictionary<string, object>>().Select(p => p["title"] + " " + p["link"] + " " + ((Dictionary<string, object>)p["image"])["filename"]));
             }
         }
     }
