@@ -98,7 +98,7 @@ namespace ObtaRio.Tests
         public void UseInProcess()
         {
             var ca = new X509Certificate2(Path.Combine(Home, "web-ca", "ca.pem"));
-            WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", Port);
+            oldProxy = WebRequest.DefaultWebProxy; WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", Port);
             ServicePointManager.ServerCertificateValidationCallback = (o, cert, chain, err) =>
             {
                 if (err == SslPolicyErrors.None) return true;
@@ -109,7 +109,7 @@ namespace ObtaRio.Tests
             };
             inProcess = true;
         }
-        bool inProcess;
+        bool inProcess; IWebProxy oldProxy;
 
         /// <summary>Ends the stand-in and every process whose command line names Home (the browser).</summary>
         public void Dispose()
@@ -120,7 +120,7 @@ namespace ObtaRio.Tests
                 try { if (File.ReadAllText(Path.Combine(d, "cmdline")).Contains(Home)) using (var p = Process.GetProcessById(pid)) { p.Kill(); p.WaitForExit(5000); } } catch { }
             }
             try { if (!proc.HasExited) proc.Kill(); proc.WaitForExit(3000); } catch { }
-            if (inProcess) { ServicePointManager.ServerCertificateValidationCallback = null; WebRequest.DefaultWebProxy = null; }
+            if (inProcess) { ServicePointManager.ServerCertificateValidationCallback = null; WebRequest.DefaultWebProxy = oldProxy; inProcess = false; }
         }
     }
 }
