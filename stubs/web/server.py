@@ -159,7 +159,7 @@ def main():
         m = importlib.util.module_from_spec(spec); spec.loader.exec_module(m)
         if hasattr(m, "setup"): m.setup(S)
         for h in m.HOSTS: SITES[h.lower()] = m
-    ThreadingHTTPServer.daemon_threads = True
+    ThreadingHTTPServer.daemon_threads, ThreadingHTTPServer.request_queue_size = True, 64
     srv = ThreadingHTTPServer(("127.0.0.1", int(S.get("port", 8899))), Handler)
     print("web stand-in on 127.0.0.1:%d, hosts: %s" % (srv.server_address[1], " ".join(sorted(SITES))), flush=True)
     try: srv.serve_forever()
