@@ -51,7 +51,7 @@ def token_of(name):
 
 def page(title, body, cookie=None, status=200, extra=None):
     h = {"Content-Type": "text/html; charset=utf-8"}
-    if cookie: h["Set-Cookie"] = "se-token=" + cookie + "; Path=/; Secure; SameSite=Lax"
+    if cookie: h["Set-Cookie"] = "se-token=" + cookie + "; Path=/; Max-Age=2592000; Secure; SameSite=Lax"
     h.update(extra or {})
     return status, h, "<!doctype html><html><head><meta charset=utf-8><title>%s</title></head><body>%s</body></html>" % (html.escape(title), body)
 
@@ -125,10 +125,10 @@ def api(req):
             f = req.form().get("file")
             if not isinstance(f, dict): return out(400, {"statusCode": 400, "message": "file missing"})
             i = oid()
-            path = "/uploads/%s/%s" % (i, urllib.parse.quote(f["filename"]))
+            path = "/uploads/%s/%s" % (i, f["filename"])
             S["files"][path] = f
             u = {"_id": i, "channel": ch["_id"], "name": f["filename"], "type": f["type"], "size": len(f["data"]),
-                 "url": ORIGIN + path, "deleted": False, "createdAt": now()}
+                 "url": ORIGIN + urllib.parse.quote(path), "deleted": False, "createdAt": now()}
             ch["uploads"].append(u)
             return out(200, u)
     if p[0] == "overlays":

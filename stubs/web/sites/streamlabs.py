@@ -28,7 +28,7 @@ def setup(settings):
 
 def page(title, body, head="", sid=None, status=200, extra=None):
     h = {"Content-Type": "text/html; charset=utf-8"}
-    if sid: h["Set-Cookie"] = "sl_session=" + sid + "; Path=/; Secure; HttpOnly; SameSite=Lax"
+    if sid: h["Set-Cookie"] = "sl_session=" + sid + "; Path=/; Max-Age=2592000; Secure; HttpOnly; SameSite=Lax"
     h.update(extra or {})
     return status, h, "<!doctype html><html><head><meta charset=utf-8><title>%s</title>%s</head><body>%s</body></html>" % (html.escape(title), head, body)
 
@@ -104,7 +104,7 @@ def handle(req):
         sess = S["sessions"][new]
     if req.path.startswith("/api/v5/"):
         st, h, body = api(req, sess, req.path[8:].rstrip("/"))
-        return st, dict(h, **({"Set-Cookie": "sl_session=" + new + "; Path=/; Secure; HttpOnly"} if new else {})), body
+        return st, dict(h, **({"Set-Cookie": "sl_session=" + new + "; Path=/; Max-Age=2592000; Secure; HttpOnly"} if new else {})), body
     if req.path == "/login":
         if req.method == "POST":
             name = (req.form().get("name") or "").strip()
