@@ -1,0 +1,100 @@
+// The alert jobs through the exe and the web stand-in: --test-don (StreamElements donation
+// overlay per channel) and --test-sl (Streamlabs alert box), each run twice on one account.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Web.Script.Serialization;
+using Xunit;
+
+namespace ObtaRio.Tests
+{
+    public class AlertTests
+    {
+        static readonly JavaScriptSerializer J = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
+
+        static string Clips(string pkg, string folder, params string[] names)
+        {
+            string d = Path.Combine(pkg, folder);
+            Directory.CreateDirectory(d);
+            var rnd = new Random(names.Length);
+            foreach (var n in names) { var b = new byte[3000]; rnd.NextBytes(b); File.WriteAllBytes(Path.Combine(d, n + ".webm"), b); }
+            return d;
+        }
+
+        static Dictionary<string, object> User(string site) { return new Dictionary<string, object> { { site, new Dictionary<string, object> { { "user", "nova" } } } }; }
+
+        static string Run(string pkg, WebKit web, string job)
+        {
+            string outf = Path.Combine(web.Home, "out.txt");
+            File.Delete(outf);
+            Assert.Equal(0, Kit.Run(pkg, web.Home, new[] { job, outf }, web.Env));
+            return File.ReadAllText(outf);
+        }
+
+        static Dictionary<string, object> Store(WebKit web)
+        {
+            return (Dictionary<string, object>)J.DeserializeObject(File.ReadAllText(Path.Combine(web.Home, ".config", "ObtaRio", "Stream.json")));
+        }
+
+        static IEnumerable<Dictionary<string, object>> Each(object list) { return ((object[])list).Cast<Dictionary<string, object>>(); }
+
+        [Fact]
+        public void DonationOverlayPerChannelSavedOnceAndLinked()
+        {
+            string pkg = Kit.Package("don");
+            string dir = Clips(pkg, "Donations by Amount");
+            using (var web = new WebKit(Kit.Temp("don-home"), User("streamelements")))
+            {
+                Assert.Contains("ما لقيت فيديوهات دونيشن", Run(pkg, web, "--test-don"));
+                Clips(pkg, "Donations by Amount", "Donation $10 - Big", "Donation $2.50 - Small", "Donation $5 - Mid");
+                string first = Run(pkg, web, "--test-don"), second = Run(pkg, web, "--test-don");
+                Assert.DoesNotContain("ERROR", first + second);
+                var st = Store(web);
+                foreach (var ch in Each(web.State("api.streamelements.com")["channels"]))
+                {
+                    string p = (string)ch["provider"];
+                    var o = Each(ch["overlays"]).Single();
+                    Assert.Equal(3, ((object[])ch["uploads"]).Length);
+                    Assert.Contains(p + " nova uploaded=3 overlay=" + o["_id"], first);
+                    Assert.Contains(p + " nova uploaded=3 overlay=" + o["_id"], second);
+                    Assert.StartsWith("https://streamelements.com/overlay/" + o["_id"] + "/ey", (string)st["se|" + p]);
+                    var tip = (Dictionary<string, object>)((Dictionary<string, object>)Each(o["widgets"]).Single()["variables"])["tip"];
+                    Assert.Contains("Small", (string)((Dictionary<string, object>)tip["graphics"])["src"]);
+                    Assert.Equal(new object[] { 5, 10 }, Each(tip["variations"]).Select(v => v["requirement"]).ToArray());
+                }
+            }
+        }
+
+        [Fact]
+        public void StreamlabsAlertBoxTiersAndAlertsSet()
+        {
+            string pkg = Kit.Package("sl");
+            Clips(pkg, "Donations by Amount", "Donation $10 - Big", "Donation $2.50 - Small");
+            Clips(pkg, "Alerts - Full Screen", "Follow Alert", "Sub Alert", "Sub Gift Alert", "Raid Alert");
+            using (var web = new WebKit(Kit.Temp("sl-home"), User("streamlabs")))
+            {
+                string first = Run(pkg, web, "--test-sl"), second = Run(pkg, web, "--test-sl");
+                Assert.DoesNotContain("ERROR", first + second);
+                var st = web.State("streamlabs.com");
+                var files = Each(st["gallery"]).ToDictionary(f => ((string)f["filename"]).Split('_')[0], f => (string)f["url"]);
+                Assert.Equal(6, files.Count);
+                var box = (Dictionary<string, object>)st["alert_box"];
+                var tipping = (Dictionary<string, object>)((Dictionary<string, object>)box["global"])["tipping"];
+                Assert.Equal(files["Donation $2.50 - Small"], tipping["donation_image_href"]);
+                var vars = (Dictionary<string, object>)st["variations"];
+                Assert.Equal(new[] { "Stream $2.5 — Small", "Stream $10 — Big" }, Each(vars["donation_variations"]).Select(v => (string)v["name"]).ToArray());
+                var pl = (Dictionary<string, object>)box["platforms"];
+                foreach (var s in new[] { "twitch follows follow Follow", "twitch subscriptions sub Sub", "twitch raids raid Raid", "kick follows kick_follow Follow", "kick subscriptions kick_sub Sub" })
+                {
+                    var w = s.Split(' ');
+                    var sec = (Dictionary<string, object>)((Dictionary<string, object>)pl[w[0]])[w[1]];
+                    Assert.Equal(files[w[3] + " Alert"], sec[w[2] + "_image_href"]);
+                }
+                foreach (var v in Each(vars["sub_variations"]).Concat(Each(vars["kick_sub_variations"])))
+                    Assert.Equal(files[((string)v["condition"]).Contains("GIFT") ? "Sub Gift Alert" : "Sub Alert"], ((Dictionary<string, object>)((Dictionary<string, object>)v["settings"])["image"])["href"]);
+                Assert.StartsWith("https://streamlabs.com/alert-box/v3/", (string)Store(web)["sl|url"]);
+            }
+        }
+    }
+}
