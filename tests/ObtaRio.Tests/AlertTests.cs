@@ -28,8 +28,31 @@ namespace ObtaRio.Tests
         {
             string outf = Path.Combine(web.Home, "out.txt");
             File.Delete(outf);
-            Assert.Equal(0, Kit.Run(pkg, web.Home, new[] { job, outf }, web.Env));
+            var env = web.Env; env["BUZZ_TEST_OBS_EXE"] = ObsKit.Exe;
+            Assert.Equal(0, Kit.Run(pkg, web.Home, new[] { job, outf }, env));
             return File.ReadAllText(outf);
+        }
+
+        // The package installed into OBS's settings under home (a test home whose AppData is
+        // home's, so another OBS running on this machine does not stop the install), and the OBS
+        // stand-in started there.
+        static void Obs(string pkg, string home)
+        {
+            ObsKit.Config(home);
+            Directory.CreateDirectory(Path.Combine(home, "t", "AppData"));
+            System.Diagnostics.Process.Start("ln", "-s ../../.config \"" + Path.Combine(home, "t", "AppData", "Roaming") + "\"").WaitForExit();
+            Assert.Equal(0, Kit.Run(pkg, home, new[] { "--auto", "--quality=keep", "--cam=none" }, ObsKit.Env("BUZZ_TEST_HOME", Path.Combine(home, "t"))));
+            ObsKit.Start(home);
+        }
+
+        // Every scene holding Alerts also holds name, whose one source has the url.
+        static void Placed(string home, string name, string url)
+        {
+            var col = ObsKit.Collection(home);
+            Assert.Equal(url, ((Dictionary<string, object>)ObsKit.Sources(col).Single(s => (string)s["name"] == name)["settings"])["url"]);
+            var scenes = ObsKit.Sources(col).Where(s => (string)s["id"] == "scene" && ObsKit.Items(s).Any(i => (string)i["name"] == "Alerts")).ToList();
+            Assert.NotEmpty(scenes);
+            foreach (var sc in scenes) Assert.Single(ObsKit.Items(sc), i => (string)i["name"] == name);
         }
 
         static Dictionary<string, object> Store(WebKit web)
@@ -45,7 +68,9 @@ namespace ObtaRio.Tests
             string pkg = Kit.Package("don");
             string dir = Clips(pkg, "Donations by Amount");
             using (var web = new WebKit(Kit.Temp("don-home"), User("streamelements")))
+            try
             {
+                Obs(pkg, web.Home);
                 Assert.Contains("ما لقيت فيديوهات دونيشن", Run(pkg, web, "--test-don"));
                 Clips(pkg, "Donations by Amount", "Donation $10 - Big", "Donation $2.50 - Small", "Donation $5 - Mid");
                 string first = Run(pkg, web, "--test-don"), second = Run(pkg, web, "--test-don");
@@ -63,7 +88,11 @@ namespace ObtaRio.Tests
                     Assert.Contains("Small", (string)((Dictionary<string, object>)tip["graphics"])["src"]);
                     Assert.Equal(new object[] { 5, 10 }, Each(tip["variations"]).Select(v => v["requirement"]).ToArray());
                 }
+                Assert.Contains("obs: ✔", second);
+                Placed(web.Home, "Alerts", (string)st["se|twitch"]);
+                Placed(web.Home, "Alerts - Kick", (string)st["se|kick"]);
             }
+            finally { ObsKit.Stop(web.Home); }
         }
 
         [Fact]
@@ -73,7 +102,9 @@ namespace ObtaRio.Tests
             Clips(pkg, "Donations by Amount", "Donation $10 - Big", "Donation $2.50 - Small");
             Clips(pkg, "Alerts - Full Screen", "Follow Alert", "Sub Alert", "Sub Gift Alert", "Raid Alert");
             using (var web = new WebKit(Kit.Temp("sl-home"), User("streamlabs")))
+            try
             {
+                Obs(pkg, web.Home);
                 string first = Run(pkg, web, "--test-sl"), second = Run(pkg, web, "--test-sl");
                 Assert.DoesNotContain("ERROR", first + second);
                 var st = web.State("streamlabs.com");
@@ -93,8 +124,12 @@ namespace ObtaRio.Tests
                 }
                 foreach (var v in Each(vars["sub_variations"]).Concat(Each(vars["kick_sub_variations"])))
                     Assert.Equal(files[((string)v["condition"]).Contains("GIFT") ? "Sub Gift Alert" : "Sub Alert"], ((Dictionary<string, object>)((Dictionary<string, object>)v["settings"])["image"])["href"]);
-                Assert.StartsWith("https://streamlabs.com/alert-box/v3/", (string)Store(web)["sl|url"]);
+                string url = (string)Store(web)["sl|url"];
+                Assert.StartsWith("https://streamlabs.com/alert-box/v3/", url);
+                Assert.Contains("obs: ✔", second);
+                Placed(web.Home, "Alerts - Streamlabs", url);
             }
+            finally { ObsKit.Stop(web.Home); }
         }
     }
 }
