@@ -66,7 +66,7 @@ namespace ObtaRio.Tests
         public void DonationOverlayPerChannelSavedOnceAndLinked()
         {
             string pkg = Kit.Package("don");
-            string dir = Clips(pkg, "Donations by Amount");
+            Clips(pkg, "Donations by Amount");
             using (var web = new WebKit(Kit.Temp("don-home"), User("streamelements")))
             try
             {
