@@ -9,7 +9,7 @@
  * STUB_OBS_NO_WS=1 keeps the websocket closed.
  *
  * Under Mono a managed exe shows as the process "mono-sgen". So when not already running as
- * "obs64", this exe runs itself under a copy of the Mono runtime at bin/64BIT/obs64.exe (made on
+ * "obs64", this exe runs itself under a copy of the Mono runtime at bin/64BIT/obs64.exe (made by build.sh, or on
  * first use) and waits for it: that process is named obs64, and its main module matches this
  * exe's path when compared without case, as paths are on Windows.
  */
