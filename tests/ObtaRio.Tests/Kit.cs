@@ -61,6 +61,8 @@ namespace ObtaRio.Tests
         public static int RunExe(string exe, string home, string[] args, Dictionary<string, string> env = null, int timeoutMs = 180000)
         {
             var psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + Join(args)) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            // In-process tests move the program's folders through these; a run gets only its own.
+            foreach (var v in new[] { "BUZZ_TEST_HOME", "XDG_CONFIG_HOME", "XDG_DATA_HOME" }) psi.EnvironmentVariables.Remove(v);
             psi.EnvironmentVariables["HOME"] = home;
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
             psi.EnvironmentVariables["LD_LIBRARY_PATH"] = Path.Combine(Repo, "stubs", "win");
