@@ -5,3 +5,4 @@ cd "$(dirname "$0")"
 bash stubs/win/build.sh
 dotnet build -nologo -v q src/ObtaRio.csproj
 dotnet build -nologo -v q studio/ObtaRioStudio.csproj
+dotnet build -nologo -v q stubs/obs/obs.csproj
