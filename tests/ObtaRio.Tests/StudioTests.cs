@@ -1,6 +1,7 @@
 // Studio mode in-process under the X display: the launcher's list, its ZIP and folder imports, the
 // main window opened over it, the messages, and the crash report.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -113,7 +114,7 @@ namespace ObtaRio.Tests
             Studio.Remember(a);
             // The launcher stays open after the main window has pictured itself and closed.
             Assert.Throws<TimeoutException>(() => Kit.RunExe(Path.Combine(Kit.Repo, "studio", "bin", "Debug", "net48", "ObtaRioStudio.exe"),
-                home, new[] { "--plat=Kick", "--shot=" + png }, null, 10000));
+                home, new[] { "--plat=Kick", "--shot=" + png }, new Dictionary<string, string> { { "XDG_CONFIG_HOME", Path.Combine(home, "config") } }, 10000));
             Assert.True(new FileInfo(png).Length > 0);
         }
 
