@@ -64,11 +64,7 @@ namespace ObtaRio
         private void ShowPlat(string want)
         {
             plat = Plats.FirstOrDefault(x => string.Equals(x, want, StringComparison.OrdinalIgnoreCase)) ?? "Twitch";
-            for (int i = 0; i < Plats.Length; i++)
-            {
-                platBtns[i].BackColor = Plats[i] == plat ? Mix(cField, cA, 0.3) : cField;
-                platBtns[i].ForeColor = Plats[i] == plat ? cA : cText;
-            }
+            for (int i = 0; i < Plats.Length; i++) Highlight(platBtns[i], Plats[i] == plat);
             bool tiktok = plat == "TikTok";
             btnUpload.Text = "ارفع على " + plat;
             btnUpload.Visible = !tiktok;
@@ -204,7 +200,7 @@ namespace ObtaRio
             lblSe.Text = "محفوظ: تويتش " + on("se|twitch") + "   كيك " + on("se|kick");
             lblSl.Text = "محفوظ: رابط الويدجت " + on("sl|url");
             // A new link fills the install page's alerts field when it is still empty.
-            if (tbAlerts.Text.Trim() == "") tbAlerts.Text = st.Get("se|twitch", "") != "" ? st.Get("se|twitch", "") : st.Get("sl|url", "");
+            if (tbAlerts.Text.Trim() == "") tbAlerts.Text = SavedAlerts(st);
         }
 
         /// <summary>

@@ -169,9 +169,17 @@ namespace ObtaRio
             for (int k = 0; k < pages.Count; k++)
             {
                 pages[k].Visible = k == i;
-                tabs[k].BackColor = k == i ? Mix(cField, cA, 0.3) : cField;
-                tabs[k].ForeColor = k == i ? cA : cText;
+                Highlight(tabs[k], k == i);
             }
+        }
+
+        /// <summary>
+        /// The chosen tab or platform button is tinted with the accent colour.
+        /// </summary>
+        private void Highlight(Button b, bool on)
+        {
+            b.BackColor = on ? Mix(cField, cA, 0.3) : cField;
+            b.ForeColor = on ? cA : cText;
         }
 
         private Label Lbl(Control parent, string t, int x, int y, int w, int h, Font f, Color c)
@@ -269,6 +277,11 @@ namespace ObtaRio
         /// </summary>
         private Store Saved() { return new Store(Installer.SafeFile(cfg.Name)); }
 
+        /// <summary>
+        /// The saved StreamElements Twitch link, else the Streamlabs widget link.
+        /// </summary>
+        private static string SavedAlerts(Store st) { return st.Get("se|twitch", "") != "" ? st.Get("se|twitch", "") : st.Get("sl|url", ""); }
+
         private void PaintHeader(object s, PaintEventArgs e)
         {
             Graphics g = e.Graphics;
@@ -307,9 +320,7 @@ namespace ObtaRio
             cbCam = Combo(p, 28, 50, 496, cams);
             // As with --auto, the first camera is chosen when one exists.
             if (cams.Count > 1) cbCam.SelectedIndex = 1;
-            // The saved StreamElements Twitch link comes first, else the Streamlabs widget link.
-            Store st = Saved();
-            tbAlerts = Box(p, st.Get("se|twitch", "") != "" ? st.Get("se|twitch", "") : st.Get("sl|url", ""), 28, 90, 496);
+            tbAlerts = Box(p, SavedAlerts(Saved()), 28, 90, 496);
             tbChat = Box(p, "", 28, 130, 496);
             cbHot = Combo(p, 28, 170, 496, ObsExtras.HotkeyChoices.Select(c => (object)ObsExtras.HotkeyLabel(c[0])));
             cbQuality = Combo(p, 28, 210, 496, Qualities.Select(q => (object)q[1]));

@@ -12,7 +12,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
-using System.Threading;
 using System.Windows.Forms;
 
 namespace ObtaRio
@@ -30,11 +29,7 @@ namespace ObtaRio
 
         public static int Run(Cfg cfg, string[] args)
         {
-            Application.EnableVisualStyles();
-            Application.SetCompatibleTextRenderingDefault(false);
-            Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
-            Application.ThreadException += delegate(object s, ThreadExceptionEventArgs e) { Crash(e.Exception); };
-            AppDomain.CurrentDomain.UnhandledException += delegate(object s, UnhandledExceptionEventArgs e) { Crash(e.ExceptionObject as Exception); };
+            Program.SetUpWindows();
             Launcher l = new Launcher(cfg);
             // --profile, --plat=X or --shot=PNG open the first package as soon as the launcher shows.
             if (args.Any(a => a == "--profile" || a.StartsWith("--plat=") || a.StartsWith("--shot=")))
@@ -97,13 +92,7 @@ namespace ObtaRio
             pending = null;
             using (MainForm f = new MainForm(Cfg.LoadFile(Path.Combine(dir, "install.cfg"))))
             {
-                // The same reading of the switches as the main window's own start.
-                if (Array.Exists(a, x => x == "--profile")) f.StartOnProfile = true;
-                foreach (string x in a)
-                {
-                    if (x.StartsWith("--plat=")) { f.StartOnProfile = true; f.StartPlat = x.Substring(7); }
-                    if (x.StartsWith("--shot=")) f.ShotPath = x.Substring(7);
-                }
+                Program.TakeSwitches(f, a);
                 f.ShowDialog(owner);
             }
         }

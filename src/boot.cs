@@ -133,6 +133,17 @@ namespace ObtaRio {
     File.WriteAllText(args[1], outText, Encoding.UTF8);
     return 0;
    }
+   SetUpWindows();
+   var f = new MainForm(cfg);
+   TakeSwitches(f, args);
+   Application.Run(f);
+   return 0;
+  }
+
+  /// <summary>
+  /// The window set-up of the main window's start and of the studio's.
+  /// </summary>
+  public static void SetUpWindows() {
    Application.EnableVisualStyles();
    Application.SetCompatibleTextRenderingDefault(false);
    // This must run before any form is created, as MainForm is below, or it throws. With
@@ -141,7 +152,12 @@ namespace ObtaRio {
    Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
    Application.ThreadException += delegate(object s, ThreadExceptionEventArgs e) { Studio.Crash(e.Exception); };
    AppDomain.CurrentDomain.UnhandledException += delegate(object s, UnhandledExceptionEventArgs e) { Studio.Crash(e.ExceptionObject as Exception); };
-   var f = new MainForm(cfg);
+  }
+
+  /// <summary>
+  /// The main window's switches: --profile, --plat=X and --shot=PNG.
+  /// </summary>
+  public static void TakeSwitches(MainForm f, string[] args) {
    if (Array.Exists(args, a => a=="--profile")) f.StartOnProfile = true;
    foreach (string a in args) {
     // Both prefixes are 7 characters long, so "--plat=Kick" gives "Kick". A platform switch also
@@ -149,8 +165,6 @@ namespace ObtaRio {
     if (a.StartsWith("--plat=")) { f.StartOnProfile = true; f.StartPlat = a.Substring(7); }
     if (a.StartsWith("--shot=")) f.ShotPath = a.Substring(7);
    }
-   Application.Run(f);
-   return 0;
   }
  }
 
