@@ -13,17 +13,6 @@ namespace ObtaRio.Tests
     {
         static readonly JavaScriptSerializer J = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
 
-        static string Clips(string pkg, string folder, params string[] names)
-        {
-            string d = Path.Combine(pkg, folder);
-            Directory.CreateDirectory(d);
-            var rnd = new Random(names.Length);
-            foreach (var n in names) { var b = new byte[3000]; rnd.NextBytes(b); File.WriteAllBytes(Path.Combine(d, n + ".webm"), b); }
-            return d;
-        }
-
-        static Dictionary<string, object> User(string site) { return new Dictionary<string, object> { { site, new Dictionary<string, object> { { "user", "nova" } } } }; }
-
         static string Run(string pkg, WebKit web, string job)
         {
             string outf = Path.Combine(web.Home, "out.txt");
@@ -66,13 +55,13 @@ namespace ObtaRio.Tests
         public void DonationOverlayPerChannelSavedOnceAndLinked()
         {
             string pkg = Kit.Package("don");
-            Clips(pkg, "Donations by Amount");
-            using (var web = new WebKit(Kit.Temp("don-home"), User("streamelements")))
+            Kit.Clips(pkg, "Donations by Amount");
+            using (var web = new WebKit(Kit.Temp("don-home"), WebKit.SignedIn("streamelements", "nova")))
             try
             {
                 Obs(pkg, web.Home);
                 Assert.Contains("ما لقيت فيديوهات دونيشن", Run(pkg, web, "--test-don"));
-                Clips(pkg, "Donations by Amount", "Donation $10 - Big", "Donation $2.50 - Small", "Donation $5 - Mid");
+                Kit.Clips(pkg, "Donations by Amount", "Donation $10 - Big", "Donation $2.50 - Small", "Donation $5 - Mid");
                 string first = Run(pkg, web, "--test-don"), second = Run(pkg, web, "--test-don");
                 Assert.DoesNotContain("ERROR", first + second);
                 var st = Store(web);
@@ -99,9 +88,9 @@ namespace ObtaRio.Tests
         public void StreamlabsAlertBoxTiersAndAlertsSet()
         {
             string pkg = Kit.Package("sl");
-            Clips(pkg, "Donations by Amount", "Donation $10 - Big", "Donation $2.50 - Small");
-            Clips(pkg, "Alerts - Full Screen", "Follow Alert", "Sub Alert", "Sub Gift Alert", "Raid Alert");
-            using (var web = new WebKit(Kit.Temp("sl-home"), User("streamlabs")))
+            Kit.Clips(pkg, "Donations by Amount", "Donation $10 - Big", "Donation $2.50 - Small");
+            Kit.Clips(pkg, "Alerts - Full Screen", "Follow Alert", "Sub Alert", "Sub Gift Alert", "Raid Alert");
+            using (var web = new WebKit(Kit.Temp("sl-home"), WebKit.SignedIn("streamlabs", "nova")))
             try
             {
                 Obs(pkg, web.Home);

@@ -20,22 +20,17 @@ namespace ObtaRio.Tests
             return pkg;
         }
 
-        static Dictionary<string, object> User(string name)
-        {
-            return new Dictionary<string, object> { { "kick", new Dictionary<string, object> { { "user", name } } } };
-        }
-
         [Fact]
         public void TestKickPanelStoresFirstPanelOrSaysNotLoggedIn()
         {
             string pkg = KickPackage(), o = Path.Combine(pkg, "out.txt");
-            using (var web = new WebKit(Kit.Temp("kick-home"), User(null)))
+            using (var web = new WebKit(Kit.Temp("kick-home"), WebKit.SignedIn("kick", null)))
             {
                 Assert.Equal(0, Kit.Run(pkg, web.Home, new[] { "--test-kick-panel", o, "example.com/me" }, web.Env));
                 Assert.Equal("not logged in", File.ReadAllText(o).Trim('\uFEFF'));
                 Assert.Empty((object[])web.State("kick.com")["panels"]);
             }
-            using (var web = new WebKit(Kit.Temp("kick-home"), User("Rio")))
+            using (var web = new WebKit(Kit.Temp("kick-home"), WebKit.SignedIn("kick", "Rio")))
             {
                 Assert.Equal(0, Kit.Run(pkg, web.Home, new[] { "--test-kick-panel", o, "example.com/me" }, web.Env));
                 Assert.StartsWith("ok=1 fail=0 log=", File.ReadAllText(o).Trim('\uFEFF'));
@@ -52,7 +47,7 @@ namespace ObtaRio.Tests
             string pkg = KickPackage();
             var items = Assets.Find(pkg, "Kick", new Cfg());
             var marks = new Dictionary<string, int>();
-            using (var web = new WebKit(Kit.Temp("kick-home"), User("Rio")))
+            using (var web = new WebKit(Kit.Temp("kick-home"), WebKit.SignedIn("kick", "Rio")))
             {
                 web.StartBrowser("https://kick.com/");
                 var k = new KickAuto(s => { }, (a, st) => marks[a.Name] = st) { LogPath = Path.Combine(web.Home, "kick.txt") };

@@ -53,6 +53,16 @@ namespace ObtaRio.Tests
             return d;
         }
 
+        /// <summary>A folder of .webm clips with distinct random contents, named as given.</summary>
+        public static string Clips(string pkg, string folder, params string[] names)
+        {
+            string d = Path.Combine(pkg, folder);
+            Directory.CreateDirectory(d);
+            var rnd = new Random(names.Length);
+            foreach (var n in names) { var b = new byte[3000]; rnd.NextBytes(b); File.WriteAllBytes(Path.Combine(d, n + ".webm"), b); }
+            return d;
+        }
+
         public static int Run(string pkg, string home, string[] args, Dictionary<string, string> env = null, int timeoutMs = 180000)
         {
             return RunExe(Path.Combine(pkg, "ObtaRio.exe"), home, args, env, timeoutMs);

@@ -16,7 +16,7 @@ namespace ObtaRio.Tests
             Kit.Png(Path.Combine(d, "Panels", "01 Panel - Discord.png"), 80, 40); Kit.Png(Path.Combine(d, "Panels", "02 Panel - About Me.png"), 80, 40);
             return p;
         }
-        static WebKit Web(string user) { return new WebKit(Kit.Temp("tw-home"), new Dictionary<string, object> { { "twitch", new Dictionary<string, object> { { "user", user } } } }); }
+        static WebKit Web(string user) { return new WebKit(Kit.Temp("tw-home"), WebKit.SignedIn("twitch", user)); }
         static Dictionary<string, object> Channel(WebKit w, string name) { return (Dictionary<string, object>)((Dictionary<string, object>)w.State("www.twitch.tv")["channels"])[name]; }
         static string Job(WebKit w, string pkg, params string[] args)
         {

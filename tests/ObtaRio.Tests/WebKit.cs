@@ -17,6 +17,10 @@ namespace ObtaRio.Tests
 {
     sealed class WebKit : IDisposable
     {
+        /// <summary>Settings that sign user in on site's first visit (null: nobody).</summary>
+        public static Dictionary<string, object> SignedIn(string site, string user)
+        { return new Dictionary<string, object> { { site, new Dictionary<string, object> { { "user", user } } } }; }
+
         public readonly string Home;
         public readonly int Port;
         Process proc;
