@@ -139,7 +139,7 @@ namespace ObtaRio
                 string[] files = Directory.GetFiles(dir).Where(f =>
                 {
                     string ext = Path.GetExtension(f).ToLowerInvariant();
-                    return ext == ".png" || ext == ".jpg" || ext == ".gif" || ext == ".mp4" || ext == ".webm";
+                    return ext == ".png" || ext == ".jpg" || ext == ".jpeg" || ext == ".gif" || ext == ".mp4" || ext == ".webm";
                 }).OrderBy(f => Num(Path.GetFileName(f))).ToArray();
                 string still = Path.Combine(dir, "Still Images");
                 foreach (string f in files)

@@ -64,7 +64,7 @@ namespace ObtaRio
         // newest form that was NOT already there before the Add click (markOld);
         // the filter keeps us from adopting an untouched older panel that still has its old image
         "newForm:function(){[].forEach.call(document.querySelectorAll('[data-kkform]'),function(e){e.removeAttribute('data-kkform');});var f=[].filter.call(document.querySelectorAll('form:not([data-kkold])'),function(f){return f.querySelector('input[name=title]')&&f.querySelector('input[type=file]');}).pop();if(!f)return 'noform';f.setAttribute('data-kkform','1');[].forEach.call(document.querySelectorAll('[data-bz]'),function(e){e.removeAttribute('data-bz');});f.querySelector('input[type=file]').setAttribute('data-bz','file');return 'ok';},\n" +
-        "formImg:function(){var f=document.querySelector('[data-kkform]');var i=f&&f.querySelector('img');return i?i.naturalWidth+'x'+i.naturalHeight:'';},\n" +
+        "formImg:function(){var f=document.querySelector('[data-kkform]');var i=f&&f.querySelector('img');return i&&i.naturalWidth?i.naturalWidth+'x'+i.naturalHeight:'';},\n" +
         // focus a named input INSIDE the active form and report where caret focus landed,
         // so the caller can type the value as real keystrokes (CDP Input.insertText) - not a
         // JS .value assignment, which React's onInput handler does not pick up
@@ -244,16 +244,17 @@ namespace ObtaRio
         bool DialogButton(string label, string waitAfter, int ms)
         {
             // Returns false right away if the button is missing or disabled. If the button was
-            // clicked, the method returns true as soon as waitAfter holds or the dialog text
-            // changes. If the button can no longer be found enabled, it also returns true, since
-            // there is nothing to click again. Only when nothing changed is one real mouse click
-            // sent, and the method then returns the result of a second wait.
+            // clicked, the method returns true as soon as waitAfter holds. When it does not hold
+            // but the dialog text changed (an error shown), the page has answered and the method
+            // returns false without clicking again. If the button can no longer be found enabled,
+            // it returns true, since there is nothing to click again. Only when nothing changed is
+            // one real mouse click sent, and the method then returns the result of a second wait.
             string before = cdp.EvalS("__kk.dlgText()");
             string r = cdp.EvalS("__kk.dlgBtn(" + Q(label) + ")");
             Log("  " + label + ": " + r);
             if (r != "ok") return false;
             if (WaitFor(waitAfter, ms)) return true;
-            if (cdp.EvalS("__kk.dlgText()") != before) return true;
+            if (cdp.EvalS("__kk.dlgText()") != before) return false;
             string xy = cdp.EvalS("__kk.dlgBtnXY(" + Q(label) + ")");
             if (xy.Length == 0) return true;
             try { cdp.Send("Page.bringToFront", null, 5000); } catch { }

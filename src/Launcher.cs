@@ -291,13 +291,16 @@ namespace ObtaRio
             // Inflate(−14, 0) adds 14 px of horizontal padding. The bold title takes y+2 to y+24,
             // and the path line takes y+22 to y+38 inside the 40 px row.
             Rectangle r = e.Bounds; r.Inflate(-14, 0);
-            TextRenderer.DrawText(e.Graphics, "◆  " + name,
-                new Font("Segoe UI", 12, FontStyle.Bold),
-                new Rectangle(r.X, r.Y + 2, r.Width, 22),
-                sel ? cA : cText, TextFormatFlags.Right | TextFormatFlags.RightToLeft);
-            TextRenderer.DrawText(e.Graphics, dir, new Font("Segoe UI", 8),
-                new Rectangle(r.X, r.Y + 22, r.Width, 16), cMuted,
-                TextFormatFlags.PathEllipsis | TextFormatFlags.Right);
+            using (Font title = new Font("Segoe UI", 12, FontStyle.Bold), path = new Font("Segoe UI", 8))
+            {
+                TextRenderer.DrawText(e.Graphics, "◆  " + name,
+                    title,
+                    new Rectangle(r.X, r.Y + 2, r.Width, 22),
+                    sel ? cA : cText, TextFormatFlags.Right | TextFormatFlags.RightToLeft);
+                TextRenderer.DrawText(e.Graphics, dir, path,
+                    new Rectangle(r.X, r.Y + 22, r.Width, 16), cMuted,
+                    TextFormatFlags.PathEllipsis | TextFormatFlags.Right);
+            }
         }
 
         public void Reload()
@@ -352,9 +355,9 @@ namespace ObtaRio
         // فكّ الـ ZIP يشتغل بخيط ثاني ويعرض مراحل واضحة — ما يصير مؤشر ما يتحرك
         private void AddZipFile(string zip)
         {
-            // All three buttons stay disabled while the import runs, so a second import cannot
-            // start. The open button comes back through Reload.
-            btnZip.Enabled = btnFolder.Enabled = btnOpen.Enabled = false;
+            // All three buttons and the drop stay off while the import runs, so a second import
+            // cannot start. The open button comes back through Reload.
+            btnZip.Enabled = btnFolder.Enabled = btnOpen.Enabled = AllowDrop = false;
             lblInfo.ForeColor = cA;
             // IsBackground lets the process exit without waiting for an unfinished extraction.
             new Thread(delegate()
@@ -365,10 +368,10 @@ namespace ObtaRio
                 try { dir = Studio.ImportZip(zip, delegate(string s) { BeginInvoke(new Action(delegate() { lblInfo.Text = s; })); }); }
                 catch (Exception ex) { err = ex; }
                 // All completion work, success or failure, runs on the UI thread after the import
-                // returns or throws.
-                BeginInvoke(new Action(delegate()
+                // returns or throws; a window already closed has nothing left to show.
+                try { BeginInvoke(new Action(delegate()
                 {
-                    btnZip.Enabled = btnFolder.Enabled = true; lblInfo.ForeColor = cMuted;
+                    btnZip.Enabled = btnFolder.Enabled = AllowDrop = true; lblInfo.ForeColor = cMuted;
                     Reload();
                     if (err != null)
                     {
@@ -381,8 +384,14 @@ namespace ObtaRio
                         MessageBox.Show(this, msg, "OBTARIO", MessageBoxButtons.OK, MessageBoxIcon.Warning,
                             MessageBoxDefaultButton.Button1, MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading);
                     }
-                    else { Studio.Remember(dir); Reload(); Studio.Open(this, dir); }
-                }));
+                    else
+                    {
+                        Studio.Remember(dir); Reload();
+                        try { Studio.Open(this, dir); }
+                        catch (Exception ex) { MessageBox.Show(this, "ما قدرت أفتح الباكج: " + ex.Message, "OBTARIO"); }
+                    }
+                })); }
+                catch (InvalidOperationException) { }
             }) { IsBackground = true }.Start();
         }
 

@@ -67,6 +67,7 @@ namespace ObtaRio
         // (Donation (3) …), which is how they're told apart.
         public static string Normalize(string dir, bool move, Action<string> say)
         {
+            string outDir = null;
             try
             {
                 string root = Root(dir);
@@ -137,7 +138,7 @@ namespace ObtaRio
                 if (!recognised) return null;
 
                 // The tidy arrangement goes into a new folder inside the package's root.
-                string outDir = Path.Combine(root, "1 Stream (OBS)");
+                outDir = Path.Combine(root, "1 Stream (OBS)");
                 // If the first output name exists, numbered alternatives are tried until a free
                 // one is found, so an earlier arrangement is not overwritten.
                 for (int n = 2; Directory.Exists(outDir); n++) outDir = Path.Combine(root, "0 Stream (OBS) " + n);
@@ -199,11 +200,17 @@ namespace ObtaRio
                     }
                 }
                 // Returns the output folder. An exception of type UserError passes to the caller;
-                // any other failure returns null.
+                // any other failure returns null before the output folder exists, and after it is
+                // passed on, a copy's partial folder removed (a move's files stay in it).
                 return outDir;
             }
             catch (UserError) { throw; }
-            catch { return null; }
+            catch
+            {
+                if (outDir == null) return null;
+                if (!move) try { Directory.Delete(outDir, true); } catch { }
+                throw;
+            }
         }
     }
 }

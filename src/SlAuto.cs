@@ -69,7 +69,7 @@ var fname=function(f){return f&&(f.original_filename||f.filename||f.name||(f.fil
 window.__sl={v:4,
 logged:async function(){try{var r=await fetch('/api/v5/widgets/alert-box',{credentials:'include',headers:H()});return r.ok;}catch(e){return false;}},
 upload:async function(name,b64,mime){var bin=atob(b64);var u8=new Uint8Array(bin.length);for(var i=0;i<bin.length;i++)u8[i]=bin.charCodeAt(i);var blob=new Blob([u8],{type:mime});
-  var dur=await new Promise(function(res){var v=document.createElement('video');v.preload='metadata';v.onloadedmetadata=function(){res(isFinite(v.duration)?v.duration:0);};v.onerror=function(){res(0);};v.src=URL.createObjectURL(blob);setTimeout(function(){res(0);},8000);});
+  var ou=URL.createObjectURL(blob);var dur=await new Promise(function(res){var v=document.createElement('video');v.preload='metadata';v.onloadedmetadata=function(){res(isFinite(v.duration)?v.duration:0);};v.onerror=function(){res(0);};v.src=ou;setTimeout(function(){res(0);},8000);});URL.revokeObjectURL(ou);
   var list=((await api('modules/media/gallery/files')).data||{}).files||[];
   var ex=list.filter(function(f){return fname(f)===name&&!f.processing&&fileUrl(f);})[0];
   if(ex)return JSON.stringify({url:fileUrl(ex),duration:dur,reused:true});

@@ -42,7 +42,7 @@ window.__se={v:3,
 logged:function(){return !!tok();},
 channels:async function(){var u=await api('users/current');return JSON.stringify((u.channels||[]).map(function(c){return {id:c._id,provider:c.provider,username:c.username};}));},
 upload:async function(ch,name,b64,mime){var bin=atob(b64);var u8=new Uint8Array(bin.length);for(var i=0;i<bin.length;i++)u8[i]=bin.charCodeAt(i);var blob=new Blob([u8],{type:mime});
-  var dur=await new Promise(function(res){var v=document.createElement('video');v.preload='metadata';v.onloadedmetadata=function(){res(isFinite(v.duration)?v.duration:0);};v.onerror=function(){res(0);};v.src=URL.createObjectURL(blob);setTimeout(function(){res(0);},8000);});
+  var ou=URL.createObjectURL(blob);var dur=await new Promise(function(res){var v=document.createElement('video');v.preload='metadata';v.onloadedmetadata=function(){res(isFinite(v.duration)?v.duration:0);};v.onerror=function(){res(0);};v.src=ou;setTimeout(function(){res(0);},8000);});URL.revokeObjectURL(ou);
   var have=await api('uploads/'+ch);var ex=(have.uploads||[]).filter(function(u){return u.name===name&&!u.deleted&&u.url;})[0];
   if(ex)return JSON.stringify({url:ex.url,duration:dur,reused:true});
   var fd=new FormData();fd.append('file',blob,name);var j=await api('uploads/'+ch,{method:'POST',body:fd});
@@ -443,7 +443,8 @@ url:async function(ch,id){
                     added++;
                 }
                 // added counts scenes that received a new item; 0 means no scene that has Alerts
-                // was missing the source.
+                // was missing the source, or, with no such input made, that no scene has Alerts.
+                if (added == 0 && !exists) return "ما لقيت في OBS مشهد فيه «Alerts» — ركّب على OBS من البرنامج أول.";
                 return added > 0 ? "✔ انربطت بـ OBS («" + inputName + "» في " + added + " مشاهد)" : "✔ «" + inputName + "» موجود في OBS وتحدّث رابطه";
             }
         }

@@ -64,5 +64,24 @@ namespace ObtaRio.Tests
                     ((object[])st["panels"]).Select(p => (string)((Dictionary<string, object>)((Dictionary<string, object>)p)["image"])["filename"]));
             }
         }
+
+        [Fact]
+        public void RunCountsAPictureTheSiteRefusesAsFailed()
+        {
+            string pkg = Kit.Temp("kick");
+            Kit.Png(Path.Combine(pkg, "Kick", "01 Profile Picture.png"), 600, 600);
+            var items = Assets.Find(pkg, "Kick", new Cfg());
+            var marks = new Dictionary<string, int>();
+            var site = new Dictionary<string, object> { { "kick", new Dictionary<string, object> { { "user", "Rio" }, { "max_kb", 1 } } } };
+            using (var web = new WebKit(Kit.Temp("kick-home"), site))
+            {
+                web.StartBrowser("https://kick.com/");
+                var k = new KickAuto(s => { }, (a, st) => marks[a.Name] = st) { LogPath = Path.Combine(web.Home, "kick.txt") };
+                k.Run(items);
+                Assert.Equal(new[] { 0, 1 }, new[] { k.Ok, k.Bad });
+                Assert.Equal(2, marks["Profile Picture"]);
+                Assert.Null(web.State("kick.com")["avatar"]);
+            }
+        }
     }
 }

@@ -149,7 +149,7 @@ namespace ObtaRio.Tests
         }
 
         [Fact]
-        public void AnUnrecognisedFolderAndADamagedZipGiveTheirMessagesAndAreNotRemembered()
+        public void ImportsThatFailGiveTheirMessages()
         {
             string odd = Kit.Temp("odd"), zip = Path.Combine(odd, "broken.zip");
             Kit.Png(Path.Combine(odd, "holiday.png"));
@@ -159,6 +159,34 @@ namespace ObtaRio.Tests
             Assert.Empty(Studio.Recent());
             Assert.False(File.Exists(Path.Combine(odd, "install.cfg")));
             Assert.False(Directory.Exists(Path.Combine(home, "data", "ObtaRio", "Packages", "broken")));
+
+            // A package on a disk that fills up while it is arranged: the disk's message, and no
+            // half-made arrangement left in it.
+            string disk = Kit.Temp("disk"), full = Path.Combine(disk, "Full");
+            Assert.Equal(0, Sh("mount -t tmpfs -o size=128k tmpfs '" + disk + "'"));
+            try
+            {
+                var rnd = new Random(1);
+                foreach (var f in new[] { "Starting Soon.mp4", "Just Chatting.mp4" })
+                { var b = new byte[40000]; rnd.NextBytes(b); Directory.CreateDirectory(full); File.WriteAllBytes(Path.Combine(full, f), b); }
+                Kit.Png(Path.Combine(full, "Gameplay.png"));
+                string seen = OnLauncher(l => Call(l, "AddFolderPath", full));
+                Assert.DoesNotContain("ما عرفت هالمجلد كباكج", seen);
+                Assert.Equal(3, Directory.GetFileSystemEntries(full).Length);
+            }
+            finally { Sh("umount '" + disk + "'"); }
+
+            // A package whose settings are bad is imported but does not open: the open message.
+            string bad = Kit.Temp("bad"), badZip = Path.Combine(Kit.Temp("zip"), "Bad.zip");
+            File.WriteAllText(Path.Combine(bad, "install.cfg"), "name=Bad\naccent=not a colour");
+            ZipFile.CreateFromDirectory(bad, badZip);
+            Assert.Contains("ما قدرت أفتح الباكج", OnLauncher(l => Call(l, "AddZipFile", badZip)));
+        }
+
+        static int Sh(string cmd)
+        {
+            using (var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("sh", "-c \"" + cmd + "\"") { UseShellExecute = false }))
+            { p.WaitForExit(); return p.ExitCode; }
         }
 
         [Fact]

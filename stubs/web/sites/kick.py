@@ -1,8 +1,9 @@
 """Stands in for kick.com: sign-in (a session_token cookie readable by the page, GET /api/v1/user
 for its Bearer token, a /login page signing one in by name), the profile settings page with its
 avatar, banner and offline banner dialogs, and a channel's about page with its panel editor.
-settings["kick"]["user"] names who is signed in on the first visit (null: nobody). Uploaded images
-and panels are kept in memory and listed by state()."""
+settings["kick"]["user"] names who is signed in on the first visit (null: nobody), ["max_kb"] the
+largest profile picture or banner taken (none: any). Uploaded images and panels are kept in memory
+and listed by state()."""
 import html, json, os, re, threading
 
 HOSTS = ["kick.com", "www.kick.com"]
@@ -117,6 +118,8 @@ def handle(req):
         if not user: return 401, {}, {"error": "Unauthenticated."}
         img = image(req.form().get("image"))
         if not img: return 422, {}, {"error": "The image field is required."}
+        if CFG.get("max_kb") and img["size"] > CFG["max_kb"] * 1024:
+            return 422, {}, {"error": "The image may not be greater than %d kilobytes." % CFG["max_kb"]}
         with LK: ST[m.group(1)] = dict(img, user=user)
         return 200, {}, {"ok": True}
     m = re.match(r"/api/v1/channels/([^/]+)/panels(?:/(\d+))?$", p)
