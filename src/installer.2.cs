@@ -393,10 +393,12 @@ url:async function(ch,id){
                             // remove the item that was added.
                             try { ws.Call("SetSceneItemLocked", Builder.O("sceneName", sn, "sceneItemId", sid, "sceneItemLocked", true)); } catch { }
                         }
+                        if (!created) return "ما لقيت في OBS مشهد فيه «Alerts» — ركّب على OBS من البرنامج أول.";
                     }
                 }
             }
-            // The message reflects which links were present, not which OBS calls succeeded.
+            // Past a Kick source with no Alerts scene to go in, the message reflects which links
+            // were present, not which OBS calls succeeded.
             return "✔ انربطت بـ OBS" + (twitch != null ? " (Alerts = تويتش)" : "") + (kick != null ? " (Alerts - Kick = كيك)" : "");
         }
 
