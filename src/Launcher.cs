@@ -384,12 +384,9 @@ namespace ObtaRio
                         MessageBox.Show(this, msg, "OBTARIO", MessageBoxButtons.OK, MessageBoxIcon.Warning,
                             MessageBoxDefaultButton.Button1, MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading);
                     }
-                    else
-                    {
-                        Studio.Remember(dir); Reload();
-                        try { Studio.Open(this, dir); }
-                        catch (Exception ex) { MessageBox.Show(this, "ما قدرت أفتح الباكج: " + ex.Message, "OBTARIO"); }
-                    }
+                    // Remembered first, the new package is the row Reload selects, so OpenSelected
+                    // opens it and reports a failure to open.
+                    else { Studio.Remember(dir); Reload(); OpenSelected(); }
                 })); }
                 catch (InvalidOperationException) { }
             }) { IsBackground = true }.Start();
