@@ -128,7 +128,7 @@ namespace ObtaRio
         public static string PageWs(int port)
         {
             // النوع 'page' فقط — مو 'webview'/'other'
-            using (var wc = new WebClient()) { wc.Encoding = Encoding.UTF8; var j = wc.DownloadString("http://127.0.0.1:" + port + "/json/list"); var arr = new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(j) as object[]; if (arr != null) foreach (var t in arr) { var d = t as Dictionary<string, object>; if (d != null && d["type"] as string == "page") { string url = d["url"] as string ?? ""; if (!url.StartsWith("devtools:")) return d["webSocketDebuggerUrl"] as string; } } }
+            using (var wc = new WebClient()) { wc.Encoding = Encoding.UTF8; var arr = new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(wc.DownloadString("http://127.0.0.1:" + port + "/json/list")) as object[]; if (arr != null) foreach (var t in arr) { var d = t as Dictionary<string, object>; if (d != null && d["type"] as string == "page") { string url = d["url"] as string ?? ""; if (!url.StartsWith("devtools:")) return d["webSocketDebuggerUrl"] as string; } } }
             return null;
         }
 
@@ -241,8 +241,7 @@ namespace ObtaRio
                     if (left <= 0 || closed) return null;
                     Monitor.Wait(lk, left);
                 }
-                var c = choosers.Dequeue();
-                return Convert.ToInt32(c["backendNodeId"]);
+                return Convert.ToInt32(choosers.Dequeue()["backendNodeId"]);
             }
         }
 

@@ -118,7 +118,7 @@ namespace ObtaRio {
   /// </summary>
   public static Process[] Running() {
    Process[] a = Process.GetProcessesByName("obs64"), b = Process.GetProcessesByName("obs32"), c = Process.GetProcessesByName("obs");
-   return new List<Process>(a.Concat(b).Concat(c)).ToArray();
+   return a.Concat(b).Concat(c).ToArray();
   }
 
   /// <summary>
@@ -214,11 +214,11 @@ namespace ObtaRio {
    bool notPortable = e.PortableRoot == null;
    string gpath = Path.Combine(cfgBase, @"obs-studio\global.ini");
    e.GlobalIni = gpath;
-   string cfg = notPortable ? (Unesc(Ini.Get(gpath,"Locations","Configuration"))) : null;
+   string cfg = notPortable ? Unesc(Ini.Get(gpath,"Locations","Configuration")) : null;
    if (cfg==null) cfg = cfgBase;
-   string scn = notPortable ? (Unesc(Ini.Get(gpath,"Locations","SceneCollections"))) : null;
+   string scn = notPortable ? Unesc(Ini.Get(gpath,"Locations","SceneCollections")) : null;
    if (scn==null) scn = cfgBase;
-   string prf = notPortable ? (Unesc(Ini.Get(gpath,"Locations","Profiles"))) : null;
+   string prf = notPortable ? Unesc(Ini.Get(gpath,"Locations","Profiles")) : null;
    if (prf==null) prf = cfgBase;
    e.Root = Path.Combine(cfg, @"obs-studio");
    e.ScenesDir = Path.Combine(scn, @"obs-studio\basic\scenes");

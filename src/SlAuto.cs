@@ -235,8 +235,7 @@ widgetUrl:async function(){var a=await api('widgets/alert-box');return (a.data||
                 // tick.
                 try
                 {
-                    string host = cdp.EvalS("location.href");
-                    if (host.StartsWith("https://streamlabs.com/dashboard") && Logged()) break;
+                    if (cdp.EvalS("location.href").StartsWith("https://streamlabs.com/dashboard") && Logged()) break;
                 }
                 catch { }
             }

@@ -76,7 +76,7 @@ namespace ObtaRio
         public static bool AudioScene(Builder B, ObsEnv env)
         {
             if (!AppAudioSupported(env)) return false;
-            var others = B.Scenes.Where(s => { string n = s.D["name"] as string; return n != "\U0001F4F7 Camera Frame" && n != "\U0001F4AC Chat Frame"; }).ToList();
+            var others = B.Scenes.Where(s => { string n = s.D["name"] as string; return n != Installer.S_CAMF && n != Installer.S_CHATF; }).ToList();
             Scene a = B.NewScene(S_AUDIO);
             B.Full(a, B.Input("\U0001F3B5 Spotify", "wasapi_process_output_capture", Builder.O("window", "Spotify:Chrome_WidgetWin_1:Spotify.exe", "priority", 2), true));
             B.Full(a, B.Input("\U0001F4AC Discord", "wasapi_process_output_capture", Builder.O("window", "Discord:Chrome_WidgetWin_1:Discord.exe", "priority", 2), true));
