@@ -130,7 +130,7 @@ namespace ObtaRio {
    // Without a chosen camera the input gets empty settings; its audio is muted in both cases.
    var cam = B.Input("Camera", "dshow_input", opt.Cam == null ? Builder.O() : Builder.O("video_device_id", opt.Cam.ObsId, "last_video_device_id", opt.Cam.ObsId), true);
    cam["muted"] = true;
-   var gameIn = B.Input("🎮 Game", "game_capture", Builder.O("capture_mode", "any_fullscreen", "capture_audio", true), true);
+   var gameIn = B.Input(ObsExtras.GAME, "game_capture", Builder.O("capture_mode", "any_fullscreen", "capture_audio", true), true);
    var alertIn = B.Input("Alerts", "browser_source", Builder.O("url", opt.Alerts ?? "", "width", env.W, "height", env.H, "reroute_audio", true, "shutdown", false), true);
    int[] chattingChat = cfg.Rect("chatting_chat"), frameChat = cfg.Rect("frame_chat");
    // Chat size comes from the chatting rectangle, then the frame rectangle, else 400x720; only
@@ -321,7 +321,7 @@ namespace ObtaRio {
    // FixAudio runs on both reused and fresh entries, with the previous version passed in.
    ObsExtras.FixAudio(root, env.PrevVer);
    // With an Audio scene, Desktop stays live and is only muted.
-   if (B.Scenes.Any(sc => sc.D["name"] as string == "🔊 Audio") && root.ContainsKey("DesktopAudioDevice1") && root["DesktopAudioDevice1"] is Dictionary<string, object>)
+   if (B.Scenes.Any(sc => sc.D["name"] as string == ObsExtras.S_AUDIO) && root.ContainsKey("DesktopAudioDevice1") && root["DesktopAudioDevice1"] is Dictionary<string, object>)
      ((Dictionary<string, object>)root["DesktopAudioDevice1"])["muted"] = true;
    // Current scene and program scene are both the first builder scene, so the collection opens on
    // it.

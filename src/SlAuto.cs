@@ -43,7 +43,7 @@ namespace ObtaRio
         /// Used both for the launch flag and for finding page targets. An already-open browser is
         /// only found if it listens on this same port.
         /// </summary>
-        const int PORT = 9333;
+        internal const int PORT = 9333;
         /// <summary>
         /// The size limit is raised because whole videos travel as base64 inside serialized
         /// strings. With the default limit of about two million characters, Serialize would throw

@@ -73,7 +73,7 @@ namespace ObtaRio {
      foreach (var x in results) st.Set("se|"+x.Provider, x.Url??"");
      st.Save();
      sb.AppendLine("obs: "+ObsAlerts.Apply(ObsEnv.Detect(), results));
-     Cdp.CloseBrowser(9333);
+     Cdp.CloseBrowser(SeAuto.PORT);
      sb.AppendLine("log: "+r.LogPath);
     } catch (Exception ex) { sb.AppendLine("ERROR "+ex); }
     File.WriteAllText(args[1], sb.ToString(), Encoding.UTF8);
@@ -94,7 +94,7 @@ namespace ObtaRio {
      st.Save();
      sb.AppendLine("widget urlLen="+url.Length);
      sb.AppendLine("obs: "+ObsAlerts.ApplyExtra(ObsEnv.Detect(), "Alerts - Streamlabs", url));
-     Cdp.CloseBrowser(9333);
+     Cdp.CloseBrowser(SlAuto.PORT);
      sb.AppendLine("log: "+r.LogPath);
     } catch (Exception ex) { sb.AppendLine("ERROR "+ex); }
     File.WriteAllText(args[1], sb.ToString(), Encoding.UTF8);

@@ -146,7 +146,7 @@ namespace ObtaRio
         public static void FixAudio(Dictionary<string, object> col, int prevVer)
         {
             var dTaken = new HashSet<string>();
-            foreach (var name in new[] { "DesktopAudioDevice1", "DesktopAudioDevice2", "AuxAudioDevice1", "AuxAudioDevice2", "AuxAudioDevice3", "AuxAudioDevice4" }.ToArray())
+            foreach (var name in new[] { "DesktopAudioDevice1", "DesktopAudioDevice2", "AuxAudioDevice1", "AuxAudioDevice2", "AuxAudioDevice3", "AuxAudioDevice4" })
             {
                 Dictionary<string, object> src = col.ContainsKey(name) ? col[name] as Dictionary<string, object> : null;
                 if (src == null) continue;
@@ -224,7 +224,7 @@ namespace ObtaRio
             {
                 string name = s.D["name"] as string;
                 // مشاهد الكاميرا/الدردشة و"🔊 Audio" تظل بلا اختصار
-                if (name == "\U0001F4F7 Camera Frame" || name == "\U0001F4AC Chat Frame" || name == S_AUDIO) continue;
+                if (name == Installer.S_CAMF || name == Installer.S_CHATF || name == S_AUDIO) continue;
                 if (++n > 9) break;
                 var hk = Builder.O("key", "OBS_KEY_" + n);
                 if (mod.Contains("ctrl")) hk["control"] = true;

@@ -30,7 +30,7 @@ namespace ObtaRio {
         /// Debug port used both when launching the browser and when looking for an already open
         /// page, so a browser left running by an earlier Run is reused.
         /// </summary>
-        const int PORT = 9333;
+        internal const int PORT = 9333;
 
         // ---- JS صغيرة تتحقن في صفحة StreamElements (cookies مشتركة بين الدومينات) ----
         const string SE_JS = @"(function(){
