@@ -118,7 +118,7 @@ namespace ObtaRio
         protected override void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
-            // boot.cs sets these after the constructor, so they are read here.
+            // Program.TakeSwitches sets these after the constructor, so they are read here.
             if (StartOnProfile) { ShowPage(1); if (StartPlat != null) ShowPlat(StartPlat); }
         }
 
